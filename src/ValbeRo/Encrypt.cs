@@ -42,8 +42,8 @@ namespace ValbeRo
         {
             // Blocks go to TransformBlock until the one that reaches the file length, which goes
             // to TransformFinalBlock. A 2.5 MB file reads 1 MB, 1 MB and a final 0.5 MB; an
-            // exactly 2 MB file makes its second block final. Any exception, such as a missing or
-            // locked file, returns an empty string.
+            // exactly 2 MB file makes its second block final, and an empty file has one empty
+            // final block. Any exception, such as a missing or locked file, returns an empty string.
             try
             {
                 FileStream file = new FileStream(filepath, FileMode.Open, FileAccess.Read, FileShare.Read);
@@ -53,7 +53,7 @@ namespace ValbeRo
                 {
                     algo.Initialize();
                     long offset = 0;//偏移量定义
-                    while (offset < file.Length)
+                    do
                     {
                         long readSize = bufferSize;
                         if (offset + readSize > file.Length)//说明接近文件尾了
@@ -67,7 +67,7 @@ namespace ValbeRo
                         // The offset advances by the full buffer size even after the short last
                         // block, so after the loop it is at least the file length.
                         offset += bufferSize;
-                    }
+                    } while (offset < file.Length);
                     //到最后offset>file.Length 如果相等则说明循环正常完成；file.Length%bufferSize==0 则在读取正常之后会执行这里超出范围的读取计算，但是正常的。这样也完美。如果是不等于 file.Length 则是异常退出了。
                     if (offset >= file.Length)
                     {

@@ -158,7 +158,7 @@ namespace AutoUpdater.Core
         {
             try
             {
-                var config = File.ReadAllText(ConfigurationPath).Deserialize<UpdateConfiguration>();
+                var config = File.ReadAllText(configurationPath).Deserialize<UpdateConfiguration>();
                 if (config != null)
                     return config;
             }

@@ -77,10 +77,10 @@ namespace AutoUpdater.Server
                 var fileList = fileConfig.FileList;
                 foreach (var fileUnit in fileList)
                 {
-                    if (File.Exists(FileFolder + "\\" + fileUnit.FileRelativePath))
+                    if (File.Exists(Directory + fileUnit.FileRelativePath))
                     {
                         fileUnit.VersionId = string.Format("{0}.{1:D4}",
-                            FileVersionInfo.GetVersionInfo(FileFolder + "\\" + fileUnit.FileRelativePath).FileVersion,
+                            FileVersionInfo.GetVersionInfo(Directory + fileUnit.FileRelativePath).FileVersion,
                             Convert.ToUInt16(fileUnit.MD5.Substring(0, 3), 16));
                     }
                 }
@@ -124,7 +124,11 @@ namespace AutoUpdater.Server
                 fileConfig.FileList = new System.Collections.ObjectModel.ObservableCollection<FileUnit>(q);
             }
             fileConfig.Save();
-            fileConfig.FileList.ToList().Sort();
+            var sortedList = fileConfig.FileList.OrderBy(t => t).ToList();
+            var startUpPath = fileConfig.StartUpPath;
+            fileConfig.FileList.Clear();
+            sortedList.ForEach(fileConfig.FileList.Add);
+            fileConfig.StartUpPath = startUpPath;
             DG_FileInfo.ItemsSource = fileConfig.FileList;
         }
 
@@ -142,7 +146,7 @@ namespace AutoUpdater.Server
                 {
                     try
                     {
-                        var targetFile = Directory + "\\" + Path.GetFileNameWithoutExtension(fileName);
+                        var targetFile = Directory + "\\" + Path.ChangeExtension(fileName, null);
                         if (!File.Exists(targetFile))
                         {
                             File.Move(Directory + "\\" + fileName, targetFile);
@@ -150,6 +154,7 @@ namespace AutoUpdater.Server
                     }
                     catch (Exception ex)
                     {
+                        Trace.WriteLine(ex.ToString());
                     }
                 }
             }
@@ -169,7 +174,7 @@ namespace AutoUpdater.Server
                     taskList.Add(Task.Factory.StartNew(() =>
                     {
                         fileUnit.MD5 = Encrypt.GetFileMD5(Directory + fileUnit.FileRelativePath);
-                        fileUnit.VersionId = FileVersionInfo.GetVersionInfo(FileFolder + "\\" +
+                        fileUnit.VersionId = FileVersionInfo.GetVersionInfo(Directory +
                             fileUnit.FileRelativePath).FileVersion + "." +
                             Convert.ToUInt16(fileUnit.MD5.Substring(0, 3), 16).ToString("D4");
                     }));
@@ -190,7 +195,7 @@ namespace AutoUpdater.Server
                             fileUnit.LastUpdateTime = fi.LastWriteTime;
                             fileUnit.MD5 = hash;
                             fileUnit.FileOprate = FileOprate.Modify;
-                            fileUnit.VersionId = FileVersionInfo.GetVersionInfo(FileFolder + "\\" +
+                            fileUnit.VersionId = FileVersionInfo.GetVersionInfo(Directory +
                                 fileUnit.FileRelativePath).FileVersion + "." +
                                 Convert.ToUInt16(fileUnit.MD5.Substring(0, 3), 16).ToString("D4");
                         }
@@ -258,7 +263,9 @@ namespace AutoUpdater.Server
             dlg.DataContext = UpdateViewModel;
             dlg.Show();
             measureTimer.Start();
-            string exePath = Registry.LocalMachine.OpenSubKey("SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\App Paths\\WinRAR.exe")?.GetValue("")?.ToString();
+            string exePath;
+            using (var key = Registry.LocalMachine.OpenSubKey("SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\App Paths\\WinRAR.exe"))
+                exePath = key?.GetValue("")?.ToString();
             if (!string.IsNullOrEmpty(exePath))
             {
                 var mainFile = fileConfig.FileList.Where(t => t.FileRelativePath == fileConfig.StartUpPath).FirstOrDefault()?.VersionId;
@@ -372,7 +379,7 @@ namespace AutoUpdater.Server
                                 stream.Write(ms.GetBuffer(), 0, (int)ms.Length);
                                 stream.Close();
                             }
-                            webRequest.GetResponse();
+                            webRequest.GetResponse().Close();
                         }
                         this.Dispatcher.BeginInvoke(new Action(() =>
                         {
@@ -601,7 +608,7 @@ namespace AutoUpdater.Server
                 {
                     try
                     {
-                        string newFile = "UpdateConfiguration_new.xml";
+                        string newFile = AppDomain.CurrentDomain.BaseDirectory + "UpdateConfiguration_new.xml";
                         string oldFile = "UpdateConfiguration.xml";
                         wc.DownloadFileAsync(new Uri(fileConfig.Server + @"Down?name=Updates\" + fileConfig.AppName +
                             "\\" + oldFile), newFile, new object());
@@ -609,8 +616,8 @@ namespace AutoUpdater.Server
                         {
                             if (File.Exists(newFile) && new FileInfo(newFile).Length > 0)
                             {
-                                FileHelper.DeleteFile(oldFile);
-                                File.Move(newFile, oldFile);
+                                FileHelper.DeleteFile(UpdateConfiguration.ConfigurationPath);
+                                File.Move(newFile, UpdateConfiguration.ConfigurationPath);
                                 FileHelper.DeleteFile(newFile);
                                 this.Dispatcher.Invoke(new Action(() =>
                                 {

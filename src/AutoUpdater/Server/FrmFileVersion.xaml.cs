@@ -223,11 +223,11 @@ namespace AutoUpdater.Server
                 }
             }
             Task.WaitAll(taskList.ToArray());
-            var fileList2 = fileConfig.FileList.ToLookup(t => t.FileOprate);
-            int newFileCnt = fileList2[FileOprate.Add]?.Count() ?? 0;
-            int newFileCnt2 = fileList2[FileOprate.Delete]?.Count() ?? 0;
-            int chgFileCnt = fileList2[FileOprate.Modify]?.Count() ?? 0;
-            if (chgFileCnt > 0 || newFileCnt > 0 || newFileCnt2 > 0)
+            var fileOprateLookup = fileConfig.FileList.ToLookup(t => t.FileOprate);
+            int newFileCnt = fileOprateLookup[FileOprate.Add]?.Count() ?? 0;
+            int delFileCnt = fileOprateLookup[FileOprate.Delete]?.Count() ?? 0;
+            int chgFileCnt = fileOprateLookup[FileOprate.Modify]?.Count() ?? 0;
+            if (chgFileCnt > 0 || newFileCnt > 0 || delFileCnt > 0)
             {
                 fileConfig.NeedResetDataBase = false;
                 changed = true;
@@ -236,7 +236,7 @@ namespace AutoUpdater.Server
                 Txt_StartupPath.ItemsSource = fileConfig.FileList;
                 Txt_StartupPath.DisplayMemberPath = nameof(FileUnit.FileRelativePath);
                 Txt_StartupPath.SelectedValuePath = nameof(FileUnit.FileRelativePath);
-                MessageBox.Show($"更新：{chgFileCnt}，新增：{newFileCnt}，删除：{newFileCnt2}");
+                MessageBox.Show($"更新：{chgFileCnt}，新增：{newFileCnt}，删除：{delFileCnt}");
             }
             Btn_Scan.IsEnabled = true;
         }
@@ -270,13 +270,13 @@ namespace AutoUpdater.Server
             {
                 var mainFile = fileConfig.FileList.Where(t => t.FileRelativePath == fileConfig.StartUpPath).FirstOrDefault()?.VersionId;
                 Process p = new Process();
-                ProcessStartInfo myProcess = new ProcessStartInfo();
-                myProcess.WindowStyle = ProcessWindowStyle.Normal;
-                myProcess.FileName = exePath;
+                ProcessStartInfo startInfo = new ProcessStartInfo();
+                startInfo.WindowStyle = ProcessWindowStyle.Normal;
+                startInfo.FileName = exePath;
                 string archiveName = $"{fileConfig.ClientVersion}_{fileConfig.AppName}({mainFile})".Replace("\"", "");
                 string arguments = $" a -ep1 -o+ -inul -r -ibck \"{AppDomain.CurrentDomain.BaseDirectory}{archiveName}.zip\"  \"{Directory}\"";
-                myProcess.Arguments = arguments;
-                p.StartInfo = myProcess;
+                startInfo.Arguments = arguments;
+                p.StartInfo = startInfo;
                 p.Start();
                 p.WaitForExit();
                 p.Close();
@@ -290,7 +290,7 @@ namespace AutoUpdater.Server
                     UpdateViewModel.TotalBytes = upLoadFileRelativeList.Sum(t => t.FileSize);
                     UpdateViewModel.CompletedBytes = 0;
                     int failedFileCnt = 0;
-                    int faileFileCnt2;
+                    int failedDelFileCnt;
                     if (removedFileList.Count > 0)
                     {
                         try
@@ -352,12 +352,12 @@ namespace AutoUpdater.Server
                     {
                         MessageBox.Show($"有{failedFileCnt}个文件上传失败");
                     }
-                    faileFileCnt2 = removedFileList.Count(t => !t.IsCheckOk);
-                    if (faileFileCnt2 > 0)
+                    failedDelFileCnt = removedFileList.Count(t => !t.IsCheckOk);
+                    if (failedDelFileCnt > 0)
                     {
-                        MessageBox.Show($"有{faileFileCnt2}个文件删除失败");
+                        MessageBox.Show($"有{failedDelFileCnt}个文件删除失败");
                     }
-                    if (faileFileCnt2 <= 0 && failedFileCnt == 0)
+                    if (failedDelFileCnt <= 0 && failedFileCnt == 0)
                     {
                         using (WebClient client = new WebClient())
                         {
@@ -472,25 +472,25 @@ namespace AutoUpdater.Server
         /// <summary>
         /// 获取与本地指定目录的文件差异
         /// </summary>
-        private void GetUpdateInfo(out List<FileUnit> downLoadFileNameList, out List<FileUnit> removeFileNameList)
+        private void GetUpdateInfo(out List<FileUnit> upLoadFileList, out List<FileUnit> removeFileList)
         {
             using (WebClient download = new WebClient())
             {
-                byte[] upateBytes = null;
+                byte[] updateBytes = null;
                 try
                 {
-                    upateBytes = download.DownloadData(fileConfig.Server + "Down?name=Updates\\" + fileConfig.AppName +
+                    updateBytes = download.DownloadData(fileConfig.Server + "Down?name=Updates\\" + fileConfig.AppName +
                         "\\UpdateConfiguration.xml");
                 }
                 catch (Exception ex) { }
                 UpdateConfiguration serverInfo = new UpdateConfiguration();
-                if (upateBytes != null && upateBytes.Length > 0)
+                if (updateBytes != null && updateBytes.Length > 0)
                 {
-                    serverInfo = XmlUtil.Deserialize<UpdateConfiguration>(Encoding.UTF8.GetString(upateBytes));
+                    serverInfo = XmlUtil.Deserialize<UpdateConfiguration>(Encoding.UTF8.GetString(updateBytes));
                 }
 
-                downLoadFileNameList = new List<FileUnit>();
-                removeFileNameList = new List<FileUnit>();
+                upLoadFileList = new List<FileUnit>();
+                removeFileList = new List<FileUnit>();
                 if (serverInfo != null)
                 {
                     if (fileConfig.ClientVersion != serverInfo.ClientVersion ||
@@ -503,11 +503,11 @@ namespace AutoUpdater.Server
                             if (serverFileObject != null)
                             {
                                 if (fileObject.MD5 != serverFileObject.MD5)
-                                    downLoadFileNameList.Add(fileObject);
+                                    upLoadFileList.Add(fileObject);
                             }
                             else
                             {
-                                downLoadFileNameList.Add(fileObject);
+                                upLoadFileList.Add(fileObject);
                             }
                         }
                         //发送服务器端被删除的文件
@@ -515,7 +515,7 @@ namespace AutoUpdater.Server
                         {
                             if (ContainsFile(remove.FileRelativePath, fileConfig.FileList) == null)
                             {
-                                removeFileNameList.Add(remove);
+                                removeFileList.Add(remove);
                             }
                         }
                         return;

@@ -16,10 +16,7 @@ namespace ValbeRo
     {
         public static string ToMD5(this string str)
         {
-            using (var md5 = new MD5CryptoServiceProvider())
-            {
-                return Encoding.UTF8.GetBytes(str).ToMD5();
-            }
+            return Encoding.UTF8.GetBytes(str).ToMD5();
         }
         /// <summary>
         /// ByteToHexStr separates bytes with spaces, which are removed here: bytes 0x0A and 0xFF
@@ -27,11 +24,7 @@ namespace ValbeRo
         /// </summary>
         public static string ToMD5(this IEnumerable<byte> bytes)
         {
-            using (var md5 = new MD5CryptoServiceProvider())
-            {
-                string tempStr = ByteToHexStr(bytes.ToMD5Bytes());
-                return tempStr.Replace(" ", "");
-            }
+            return ByteToHexStr(bytes.ToMD5Bytes()).Replace(" ", "");
         }
         /// <summary>
         /// 快速md5
@@ -101,10 +94,7 @@ namespace ValbeRo
 
         public static byte[] ToMD5Bytes(this string str)
         {
-            using (var md5 = new MD5CryptoServiceProvider())
-            {
-                return Encoding.UTF8.GetBytes(str).ToMD5Bytes();
-            }
+            return Encoding.UTF8.GetBytes(str).ToMD5Bytes();
         }
         /// <summary>
         /// The whole sequence is copied to an array and hashed in one call, so it must fit in
@@ -128,13 +118,13 @@ namespace ValbeRo
         public static string ByteToHexStr(this IEnumerable<byte> source, int startIndex = 0, int stopIndex = int.MaxValue)
         {
             if (source == null) return null;
-            string tempSendHexStr = "";
+            string hexStr = "";
             source.Skip(startIndex).Take(Math.Min(source.Count(), stopIndex) - startIndex).ToList().ForEach(t =>
             {
-                tempSendHexStr += t.ToString("X2");
-                tempSendHexStr += " ";
+                hexStr += t.ToString("X2");
+                hexStr += " ";
             });
-            return tempSendHexStr.Trim();
+            return hexStr.Trim();
         }
 
 

@@ -60,8 +60,8 @@ namespace AutoUpdater.Core
                 try
                 {
                     var serializer = new XmlSerializer(typeof(T));
-                    var exam = serializer.Deserialize(reader);
-                    if (exam is T) return (T)exam;
+                    var result = serializer.Deserialize(reader);
+                    if (result is T) return (T)result;
                 }
                 catch (Exception)
                 {
@@ -148,7 +148,7 @@ namespace AutoUpdater.Core
                 }
                 else
                 {
-                    return Deserialize<T>(xmlDocument.ToString());
+                    return Deserialize<T>(xmlDocument);
                 }
             }
             catch (Exception)

@@ -4,10 +4,7 @@
  * it and shuts down. Each signal wakes the watcher, which on the UI thread maximizes the main
  * window and toggles Topmost to bring it forward.
  */
-using System.CodeDom.Compiler;
-using ValbeRo;
 using System;
-using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Windows;
 using System.Windows.Threading;
